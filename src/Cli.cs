@@ -65,6 +65,200 @@ Exit codes: 0 finished, 1 error or a page could not be read, 2 a score or severi
                    || a.Equals("-h", StringComparison.OrdinalIgnoreCase)
                    || a.Equals("--version", StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>
+    /// Reads the command line, scans each website and returns the exit code: the highest of the
+    /// websites' codes, or 1 when the command itself is wrong.
+    /// </summary>
+    public static int Run(string[] args)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            AttachConsole(-1);
+        }
+        // The state is static, so every run starts clean.
+        SummaryRows.Clear();
+        _skipCategories.Clear();
+        _onlyCategories.Clear();
+        _ignoreFile.Clear();
+        _noIgnore = false;
+        _minGrade = _fixListFile = _headerFixesFile = _messageFile = _contact = null;
+
+        string? scan = null, sitesFile = null, outFile = null, outDir = null, summaryFile = null, baselineFile = null;
+        string extension = ".html";
+        bool permission = false, files = true, email = false, quiet = false;
+        int minScore = -1, delay = 2;
+        Severity? failOn = null;
+        string[] withValue = { "--scan", "--sites", "--out", "--out-dir", "--format", "--min-score", "--min-grade",
+            "--skip-category", "--only-category", "--header-fixes", "--contact", "--fail-on", "--baseline",
+            "--summary", "--fix-list", "--message", "--ignore-file", "--delay" };
+
+        for (int i = 0; i < args.Length; i++)
+        {
+            string flag = args[i].ToLowerInvariant();
+            string? value = withValue.Contains(flag) ? Next(args, ref i) : "";
+            if (value is null)
+            {
+                return Fail($"{args[i]} needs a value.");
+            }
+            switch (flag)
+            {
+                case "--help" or "-h":
+                    Console.Write(Usage);
+                    return 0;
+                case "--version":
+                    Console.WriteLine($"{AppInfo.Name} {AppInfo.Version}");
+                    return 0;
+                case "--i-have-permission": permission = true; break;
+                case "--no-files": files = false; break;
+                case "--email": email = true; break;
+                case "--quiet": quiet = true; break;
+                case "--no-ignore": _noIgnore = true; break;
+                case "--scan": scan = value; break;
+                case "--sites": sitesFile = value; break;
+                case "--out": outFile = value; break;
+                case "--out-dir": outDir = value; break;
+                case "--summary": summaryFile = value; break;
+                case "--baseline": baselineFile = value; break;
+                case "--header-fixes": _headerFixesFile = value; break;
+                case "--fix-list": _fixListFile = value; break;
+                case "--message": _messageFile = value; break;
+                case "--contact": _contact = value; break;
+                case "--skip-category": _skipCategories.Add(value); break;
+                case "--only-category": _onlyCategories.Add(value); break;
+                case "--format":
+                    extension = value.ToLowerInvariant() switch
+                    {
+                        "html" => ".html", "json" => ".json", "md" => ".md", "csv" => ".csv",
+                        "txt" => ".txt", "sarif" => ".sarif", "junit" => ".xml", _ => ""
+                    };
+                    if (extension.Length == 0)
+                    {
+                        return Fail("--format takes html, json, md, csv, txt, sarif or junit.");
+                    }
+                    break;
+                case "--min-score":
+                    if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out minScore) || minScore > 100)
+                    {
+                        return Fail("--min-score takes a number from 0 to 100.");
+                    }
+                    break;
+                case "--min-grade":
+                    _minGrade = value.ToUpperInvariant();
+                    if (GradeRank(_minGrade) > 3)
+                    {
+                        return Fail("--min-grade takes A, B, C or D.");
+                    }
+                    break;
+                case "--fail-on":
+                    failOn = value.ToLowerInvariant() switch
+                    {
+                        "high" => Severity.High, "medium" => Severity.Medium, "low" => Severity.Low, _ => null
+                    };
+                    if (failOn is null)
+                    {
+                        return Fail("--fail-on takes high, medium or low.");
+                    }
+                    break;
+                case "--delay":
+                    if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out delay) || delay > 60)
+                    {
+                        return Fail("--delay takes a number of seconds from 0 to 60.");
+                    }
+                    break;
+                case "--ignore-file":
+                    try
+                    {
+                        _ignoreFile.UnionWith(File.ReadAllLines(value).Select(l => l.Trim()).Where(l => l.Length > 0));
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                        return Fail($"The ignore file could not be read: {ex.Message}");
+                    }
+                    break;
+                default:
+                    return Fail($"Unknown option {args[i]}. Use --help to see the options.");
+            }
+        }
+
+        if (!permission)
+        {
+            return Fail("Add --i-have-permission to confirm you own every website listed, or may test it.");
+        }
+        if ((scan is null) == (sitesFile is null))
+        {
+            return Fail("Give either --scan with one website or --sites with a list.");
+        }
+        if (sitesFile is not null && string.IsNullOrWhiteSpace(outDir))
+        {
+            return Fail("--sites needs --out-dir for the reports.");
+        }
+        if (sitesFile is not null
+            && (outFile ?? baselineFile ?? _headerFixesFile ?? _fixListFile ?? _messageFile) is not null)
+        {
+            return Fail("--out, --baseline, --header-fixes, --fix-list and --message are for a single website.");
+        }
+
+        List<string> sites;
+        HashSet<string>? baseline = null;
+        try
+        {
+            sites = scan is not null
+                ? [scan]
+                : File.ReadAllLines(sitesFile!).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith('#')).ToList();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return Fail($"The list of websites could not be read: {ex.Message}");
+        }
+        if (sites.Count > 50)
+        {
+            return Fail($"The list has {sites.Count} websites. 50 is the most.");
+        }
+        if (baselineFile is not null)
+        {
+            baseline = ReportCompare.Read(baselineFile)?.Keys;
+            if (baseline is null)
+            {
+                return Fail("The baseline is not a JSON report saved by Seldelio SiteSentry.");
+            }
+        }
+
+        int code = 0;
+        using (var scanner = new Scanner(_contact))
+        {
+            for (int i = 0; i < sites.Count; i++)
+            {
+                if (i > 0)
+                {
+                    Thread.Sleep(TimeSpan.FromSeconds(delay));
+                }
+                code = Math.Max(code, ScanOne(scanner, sites[i], files, email, outFile, outDir, extension, minScore,
+                    failOn, baseline, quiet));
+            }
+        }
+
+        if (summaryFile is not null)
+        {
+            try
+            {
+                File.WriteAllText(summaryFile, "Website,Status,Grade,Score,High,Medium,Low,Info,Pass\r\n" +
+                    string.Concat(SummaryRows.Select(r => r + "\r\n")), new UTF8Encoding(true));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                return Math.Max(code, Fail($"The summary could not be saved: {ex.Message}"));
+            }
+        }
+        return code;
+    }
+
+    /// <summary>Prints one line naming the problem and gives exit code 1.</summary>
+    private static int Fail(string message)
+    {
+        Console.WriteLine(message);
+        return 1;
+    }
+
     private static string CsvCell(string value)
     {
         // Spreadsheets run any cell that starts with =, +, -, @, a tab or a carriage return as if it were a formula.

@@ -23,7 +23,7 @@ public static class Extras
             .AppendLine()
             .AppendLine("Hello,")
             .AppendLine()
-            .AppendLine($"I checked {r.Target} with {ScanResult.AppName} on {r.Completed:d MMMM yyyy}. Please could you look at the items below?");
+            .AppendLine($"I checked {r.Target} with {AppInfo.Name} on {r.Completed:d MMMM yyyy}. Please could you look at the items below?");
 
         for (int i = 0; i < open.Count; i++)
         {

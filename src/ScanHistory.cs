@@ -73,10 +73,10 @@ public static class ScanHistory
         if (!result.PageChecked) return;
         try
         {
-            // Only the problems that matter, as category + title. Keying on the finding's description
+            // Only the problems that matter (High, Medium and Low), as severity + title. Keying on the finding's description
             // would treat every scan as having an entirely new set of problems, since the descriptions
             // embed details that change from one scan to the next.
-            var issues = result.Findings.Where(f => f.Severity <= Severity.Medium)
+            var issues = result.Findings.Where(f => f.Severity <= Severity.Low)
                                         .Select(IssueKey).Distinct().ToList();
             // The whole file is read, appended to and rewritten on every scan.
             var entries = Load();

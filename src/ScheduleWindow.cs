@@ -53,7 +53,7 @@ public sealed class ScheduleWindow : Window
         Field("Website", _site); Field("How often", _frequency); Field("Time (24 hour, for example 09:00)", _time); Field("Save reports in", _folder);
         panel.Children.Add(chooseFolder);
         panel.Children.Add(_consent);
-        panel.Children.Add(new TextBlock { Text = "Windows Task Scheduler runs the scan while you are signed in. If you move or replace the SiteSentry program, create the schedule again.", TextWrapping = TextWrapping.Wrap, Margin = new(0, 10, 0, 10), Foreground = Brush.Hex("#4A5865") });
+        panel.Children.Add(new TextBlock { Text = "Windows Task Scheduler runs the scan while you are signed in. If you move or replace the SiteSentry program, create the schedule again.", TextWrapping = TextWrapping.Wrap, Margin = new(0, 10, 0, 10), Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x4A, 0x58, 0x65)) });
         panel.Children.Add(new WrapPanel { Children = { _create, _remove } });
         panel.Children.Add(_status);
         Content = panel;
