@@ -149,7 +149,6 @@ public sealed partial class Scanner : IDisposable
         {
             problem = Explain(ex);
         }
-        ct.ThrowIfCancellationRequested();
 
         if (page is null)
         {
