@@ -272,15 +272,16 @@ public sealed partial class Scanner : IDisposable
             findings.Add(new Finding(Severity.High, "Certificate", "Certificate is issued for another name",
                 $"The certificate does not name {host}, so browsers show a warning.",
                 "Install a certificate that covers this address."));
-        if (certificate.Errors.HasFlag(SslPolicyErrors.RemoteCertificateChainErrors)
+        // An expired certificate also fails the chain check, so it is reported once, as expired.
+        if (certificate.NotAfter < DateTime.Now)
+            findings.Add(new Finding(Severity.High, "Certificate", "Certificate has expired",
+                $"It expired on {certificate.NotAfter:d MMMM yyyy}.", "Renew the certificate now."));
+        else if (certificate.Errors.HasFlag(SslPolicyErrors.RemoteCertificateChainErrors)
             || certificate.Errors.HasFlag(SslPolicyErrors.RemoteCertificateNotAvailable))
             findings.Add(new Finding(Severity.High, "Certificate", "Certificate is not trusted",
                 "The certificate is self-signed, incomplete or from an authority browsers do not trust, so visitors see a warning.",
                 "Install a certificate from a trusted authority, with its full chain."));
-        if (certificate.NotAfter < DateTime.Now)
-            findings.Add(new Finding(Severity.High, "Certificate", "Certificate has expired",
-                $"It expired on {certificate.NotAfter:d MMMM yyyy}.", "Renew the certificate now."));
-        else if (certificate.NotAfter < DateTime.Now.AddDays(30))
+        if (certificate.NotAfter >= DateTime.Now && certificate.NotAfter < DateTime.Now.AddDays(30))
             findings.Add(new Finding(Severity.Medium, "Certificate", "Certificate expires within 30 days",
                 $"It expires on {certificate.NotAfter:d MMMM yyyy}.", "Renew the certificate, or check that automatic renewal works."));
         if (findings.Count == before)
