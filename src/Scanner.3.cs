@@ -91,12 +91,14 @@ public sealed partial class Scanner : IDisposable
     /// <summary>The same site: the same host, ignoring case and a leading "www.", or one a subdomain of the other.</summary>
     internal static bool SameSite(string pageHost, string otherHost)
     {
-        static string Bare(string host) => host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? host[4..] : host;
-        string a = Bare(pageHost), b = Bare(otherHost);
+        string a = WithoutWww(pageHost), b = WithoutWww(otherHost);
         return a.Equals(b, StringComparison.OrdinalIgnoreCase)
             || a.EndsWith("." + b, StringComparison.OrdinalIgnoreCase)
             || b.EndsWith("." + a, StringComparison.OrdinalIgnoreCase);
     }
+
+    private static string WithoutWww(string host) =>
+        host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? host[4..] : host;
 
     /// <summary>
     /// A failure of the website or the network, which becomes a finding. Once ct is cancelled
@@ -377,7 +379,7 @@ public sealed partial class Scanner : IDisposable
     private async Task CheckEmailAsync(string host, List<Finding> findings, CancellationToken ct)
     {
         const string category = "Email and DNS";
-        string domain = host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? host[4..] : host;
+        string domain = WithoutWww(host);
         try
         {
             var spf = (await LookupAsync(domain, "TXT", 16, ct))
