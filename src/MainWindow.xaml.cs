@@ -1003,9 +1003,10 @@ public partial class MainWindow : Window
 
         ChangesText.Visibility = Visibility.Collapsed;
         TrendText.Visibility = Visibility.Collapsed;
-        // Fetched before this scan is added to history, so the trend shows up to four earlier
-        // scans followed by this one. For example, "C 61 → B 74 → B 78".
-        var recent = ScanHistory.ForHost(r.Target, 4);
+        // Only scans completed before this one are taken, so the trend shows up to four earlier
+        // scans followed by this one, also when a redraw comes after this scan was added to
+        // history. For example, "C 61 → B 74 → B 78".
+        var recent = ScanHistory.ForHost(r.Target, 5).Where(h => h.Completed < r.Completed).TakeLast(4).ToList();
         if (r.PageChecked && recent.Count > 0)
         {
             TrendText.Text = "Trend: " +

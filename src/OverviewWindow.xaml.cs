@@ -36,7 +36,7 @@ public sealed class OverviewWindow : Window
 
         // A double-click that does not land on a row leaves the window open. Closing it any other
         // way leaves SelectedHost null.
-        grid.MouseDoubleClick += (_, _) => { if (grid.SelectedItem is OverviewRow r) { SelectedHost = r.Website; Close(); } };
+        grid.MouseDoubleClick += (_, e) => { if (e.OriginalSource is DependencyObject d && ItemsControl.ContainerFromElement(grid, d) is DataGridRow { Item: OverviewRow r }) { SelectedHost = r.Website; Close(); } };
 
         // Average throws on an empty sequence, hence the guard. Math.Round rounds halves to even
         // by default, so an average of 72.5 shows as 72.

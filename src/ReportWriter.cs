@@ -364,10 +364,14 @@ public static class ReportWriter
     private static string XmlSafe(string value)
     {
         var sb = new StringBuilder(value.Length);
-        foreach (var c in value)
+        for (int i = 0; i < value.Length; i++)
         {
+            char c = value[i];
             if (c is '\t' or '\n' or '\r' or (>= ' ' and < '\ud800') or (> '\udfff' and < '\ufffe'))
                 sb.Append(c);
+            // A whole surrogate pair is a valid XML character, such as an emoji; a lone half is not.
+            else if (char.IsSurrogatePair(value, i))
+                sb.Append(c).Append(value[++i]);
         }
         return sb.ToString();
     }

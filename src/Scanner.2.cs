@@ -336,8 +336,9 @@ public sealed partial class Scanner : IDisposable
       try
       {
         // The path must start with / or a drive letter and be followed by "on line N". The
-        // 200-character caps keep one line of text from being scanned without limit.
-        if (Regex.IsMatch(body, @"(?:Warning|Notice|Fatal error|Parse error|Deprecated):\s[^<\r\n]{0,200}\sin\s+(?:/|[A-Za-z]:\\)[^<\r\n]{0,200}\son line\s+\d+", RegexOptions.IgnoreCase, timeout))
+        // 200-character caps keep one line of text from being scanned without limit. PHP's HTML
+        // error format puts <b> tags around the level word, the path and the line number.
+        if (Regex.IsMatch(body, @"(?:Warning|Notice|Fatal error|Parse error|Deprecated)(?:</b>)?:\s[^<\r\n]{0,200}\sin\s+(?:<b>)?(?:/|[A-Za-z]:\\)[^<\r\n]{0,200}(?:</b>)?\son line\s+(?:<b>)?\d+", RegexOptions.IgnoreCase, timeout))
           findings.Add(new Finding(Severity.Medium, "Information exposure", "A PHP error message is visible in the page",
             "The page shows a PHP warning or error that includes a file path and line number. These help attackers learn how the site is built, and show something is broken.",
             "Turn off display_errors on the live site, log errors to a file instead, and fix the underlying problem."));
