@@ -1,18 +1,9 @@
-using System.Text.Json;
 using Xunit;
 
 namespace BrabeDor.Tests;
 
 public class CliTests
 {
-    private static List<(string Severity, string Category, string Name)> Checks(string reportFile)
-    {
-        using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(reportFile));
-        return doc.RootElement.GetProperty("checks").EnumerateArray()
-            .Select(c => (c.GetProperty("severity").GetString()!, c.GetProperty("category").GetString()!, c.GetProperty("name").GetString()!))
-            .ToList();
-    }
-
     [Fact]
     public void One_website_is_scanned_printed_and_saved_with_exposed_files_checked()
     {
@@ -23,7 +14,7 @@ public class CliTests
         Assert.Equal(0, code);
         Assert.Contains($"127.0.0.1:{site.Port}: grade F", output);
         Assert.Contains("[HIGH] Page is served without encryption", output);
-        Assert.Contains(Checks(report), c => c.Category == "Exposed files" && c.Severity == "HIGH");
+        Assert.Contains(TestData.Checks(report), c => c.Category == "Exposed files" && c.Severity == "HIGH");
     }
 
     [Fact]
@@ -82,7 +73,7 @@ public class CliTests
         string report = Path.Combine(folder, "report.json");
         string[] Scan(params string[] more) =>
             TestData.RunCli(["--scan", site.Url, "--i-have-permission", "--no-files", "--out", report, .. more]).Code == 0
-                ? Checks(report).Select(c => $"{c.Severity}|{c.Category}|{c.Name}").ToArray() : [];
+                ? TestData.Checks(report).Select(c => $"{c.Severity}|{c.Category}|{c.Name}").ToArray() : [];
 
         string[] only = Scan("--only-category", "cookies");
         Assert.All(only, c => Assert.True(c.Contains("|Cookies|") || c.StartsWith("HIGH|")));
