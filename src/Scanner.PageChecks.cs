@@ -12,10 +12,10 @@ namespace BrabeDor;
 public sealed partial class Scanner : IDisposable
 {
     // ---- Page rules ----
-    private static void CheckMoreContent(Scanner.Page page, List<Finding> findings)
+    private static void CheckMoreContent(Page page, List<Finding> findings)
     {
       // Every regex here has a 2-second limit. A timeout skips the remaining checks and is
-      // reported once at 100.
+      // reported once, by the catch at the end.
       string body = page.Body;
       var timeout = TimeSpan.FromSeconds(2);
       try
@@ -36,7 +36,7 @@ public sealed partial class Scanner : IDisposable
         var foundTools = consentTools.Where(c => body.Contains(c.Marker, StringComparison.OrdinalIgnoreCase))
                                      .Select(c => c.Name).ToList();
 
-        // These markers are the same ones CheckPrivacy names at 107. Keep the two lists in step,
+        // These markers are the same ones CheckPrivacy names. Keep the two lists in step,
         // or the consent note and the tracker list will disagree.
         string[] trackers = { "googletagmanager.com", "google-analytics.com", "googleadservices.com",
           "pagead2.googlesyndication.com", "connect.facebook.net", "static.hotjar.com", "clarity.ms",
@@ -111,7 +111,7 @@ public sealed partial class Scanner : IDisposable
       }
     }
 
-    private static void CheckPrivacy(Scanner.Page page, List<Finding> findings)
+    private static void CheckPrivacy(Page page, List<Finding> findings)
     {
       var found = new (string Name, string Marker)[]
       {
@@ -133,7 +133,7 @@ public sealed partial class Scanner : IDisposable
           "Check these only load after consent, and that your privacy and cookie policy names them."));
     }
 
-    private static void CheckPerformance(Scanner.Page page, List<Finding> findings)
+    private static void CheckPerformance(Page page, List<Finding> findings)
     {
       Version v = page.Protocol;
       // Any major version of 2 or above passes, so HTTP/3 is reported here too.
@@ -210,7 +210,7 @@ public sealed partial class Scanner : IDisposable
       }
     }
 
-    private static bool IsNoIndex(Scanner.Page page)
+    private static bool IsNoIndex(Page page)
     {
       // "noindex" anywhere in the header counts, including values scoped to one crawler.
       bool header = page.Headers.TryGetValue("X-Robots-Tag", out var x) && x.Contains("noindex", StringComparison.OrdinalIgnoreCase);
@@ -223,7 +223,7 @@ public sealed partial class Scanner : IDisposable
       catch (RegexMatchTimeoutException) { return header; }
     }
 
-    private static void CheckSearchAndSharing(Scanner.Page page, List<Finding> findings)
+    private static void CheckSearchAndSharing(Page page, List<Finding> findings)
     {
       string body = page.Body;
       // Text and file downloads may not be web pages at all
@@ -313,7 +313,7 @@ public sealed partial class Scanner : IDisposable
     }
 
     // ---- More page checks and resource checks ----
-    private static void CheckPageSafetyNotes(Scanner.Page page, List<Finding> findings)
+    private static void CheckPageSafetyNotes(Page page, List<Finding> findings)
     {
       string body = page.Body;
       var timeout = TimeSpan.FromSeconds(2);
@@ -399,7 +399,7 @@ public sealed partial class Scanner : IDisposable
       }
     }
 
-    private static void CheckResourceNotes(Scanner.Page page, List<Finding> findings)
+    private static void CheckResourceNotes(Page page, List<Finding> findings)
     {
       string H(string name) => page.Headers.TryGetValue(name, out var v) ? v : "";
       var timeout = TimeSpan.FromSeconds(2);
@@ -431,7 +431,7 @@ public sealed partial class Scanner : IDisposable
             "Remove the <base> tag, or point it at your own site."));
 
         // Outside stylesheet links with no integrity check
-        int exposed = 0;
+        int withoutIntegrity = 0;
         foreach (Match link in Regex.Matches(clean, @"<link\b[^>]*>", RegexOptions.IgnoreCase, timeout))
         {
           if (!Regex.IsMatch(link.Value, @"\srel\s*=\s*[""']?stylesheet\b", RegexOptions.IgnoreCase, timeout)) continue;
@@ -442,10 +442,10 @@ public sealed partial class Scanner : IDisposable
           if (SameSite(page.Url.Host, u.Host)) continue;
           // Google Fonts stylesheets are left out of the integrity count.
           if (u.Host.Equals("fonts.googleapis.com", StringComparison.OrdinalIgnoreCase)) continue;
-          exposed++;
+          withoutIntegrity++;
         }
-        if (exposed > 0)
-          findings.Add(new Finding(Severity.Info, "Page content", $"{exposed} outside stylesheet(s) without Subresource Integrity",
+        if (withoutIntegrity > 0)
+          findings.Add(new Finding(Severity.Info, "Page content", $"{withoutIntegrity} outside stylesheet(s) without Subresource Integrity",
             "If the other site is tampered with, changed styles could hide or disguise parts of your page.",
             "Add integrity and crossorigin attributes, or host the stylesheet yourself."));
       }
@@ -456,7 +456,7 @@ public sealed partial class Scanner : IDisposable
       }
     }
 
-    private async Task CheckSitemapAsync(Scanner.Page page, Uri origin, List<Finding> findings, CancellationToken ct)
+    private async Task CheckSitemapAsync(Page page, Uri origin, List<Finding> findings, CancellationToken ct)
     {
       // A noindex page gets no sitemap finding either way.
       if (IsNoIndex(page)) return;

@@ -335,7 +335,7 @@ public sealed partial class Scanner : IDisposable
         string combined = Get("Server") + " " + Get("X-Powered-By");
         // Dates in the table below carry no time of day, so they compare as midnight. Because the
         // test is "now > ended", any moment on the listed day already counts as past.
-        var nzNow = DateTime.Now;
+        var now = DateTime.Now;
 
         // The date each PHP 8.x minor version stops receiving security fixes.
         var phpSecurityEnd = new Dictionary<int, DateTime>
@@ -351,12 +351,12 @@ public sealed partial class Scanner : IDisposable
             // PHP below 8 is always reported. An 8.x minor missing from the table reports nothing,
             // and so does any major above 8. For 8.x, passing the end date gives Low. Being within
             // 90 days before it gives Info instead, so one version never produces both.
-            if (phpMajor < 8 || (phpMajor == 8 && phpSecurityEnd.TryGetValue(phpMinor, out var ended) && nzNow > ended))
+            if (phpMajor < 8 || (phpMajor == 8 && phpSecurityEnd.TryGetValue(phpMinor, out var ended) && now > ended))
                 findings.Add(new(Severity.Low, "Information exposure", shown + " is end of life",
                     "The server reports " + shown + ". This version no longer receives security fixes.",
                     "Upgrade to a supported version, or ask your host to."));
             else if (phpMajor == 8 && phpSecurityEnd.TryGetValue(phpMinor, out var endsSoon)
-                                    && (endsSoon - nzNow).TotalDays <= 90)
+                                    && (endsSoon - now).TotalDays <= 90)
                 findings.Add(new(Severity.Info, "Information exposure",
                     $"{shown} security support ends on {endsSoon:d MMMM yyyy}",
                     "The server reports " + shown + ", which stops receiving security fixes soon.",
@@ -437,13 +437,13 @@ public sealed partial class Scanner : IDisposable
 
         // Each regex call below has its own two-second limit. A timeout abandons the rest of the
         // block, but findings already added stay in the list.
-        var ci = TimeSpan.FromSeconds(2);
+        var timeout = TimeSpan.FromSeconds(2);
         try
         {
             // Whitespace is allowed between the opening quote and "javascript:", so the count
             // includes padded values.
             int jsLinks = Regex.Matches(page.Body,
-                @"\b(?:href|action)\s*=\s*[""']\s*javascript:", RegexOptions.IgnoreCase, ci).Count;
+                @"\b(?:href|action)\s*=\s*[""']\s*javascript:", RegexOptions.IgnoreCase, timeout).Count;
             if (jsLinks > 0)
                 findings.Add(new(Severity.Info, "Page content", $"{jsLinks} javascript: link(s) in the page",
                     "Links that run script need 'unsafe-inline' in a Content-Security-Policy, which weakens it.",
@@ -453,7 +453,7 @@ public sealed partial class Scanner : IDisposable
             // public_html or www folders under /home.
             if (Regex.IsMatch(page.Body,
                     @"[A-Za-z]:\\(?:inetpub|xampp|wamp|Users)\\|/var/www/|/home/[a-z0-9_-]+/(?:public_html|www)/",
-                    RegexOptions.IgnoreCase, ci))
+                    RegexOptions.IgnoreCase, timeout))
                 findings.Add(new(Severity.Low, "Page content", "A server file path appears in the page",
                     "The page source contains what looks like a folder path on the server. Paths help attackers plan, and often come from error messages or debug output.",
                     "Remove the path, and turn off error and debug output on the live site."));
@@ -467,14 +467,14 @@ public sealed partial class Scanner : IDisposable
     private static void CheckLinksAndLibraries(Page page, List<Finding> findings)
     {
         string body = page.Body;
-        var ci = TimeSpan.FromSeconds(2);
+        var timeout = TimeSpan.FromSeconds(2);
         try
         {
             // Links to another address on the same site but over plain HTTP.
             int plain = 0;
             var otherPlainHosts = new List<string>();
             foreach (Match m in Regex.Matches(body, @"<a\b[^>]*\bhref\s*=\s*[""']http://([^/""'?#:\s]+)",
-                                              RegexOptions.IgnoreCase, ci))
+                                              RegexOptions.IgnoreCase, timeout))
             {
                 string host = m.Groups[1].Value;
                 // Same-site links are only counted. Other hosts are collected once each, ignoring
@@ -496,7 +496,7 @@ public sealed partial class Scanner : IDisposable
             // Matches absolute http:, https: and protocol-relative "//" actions. Relative actions
             // never match, so a form posting to its own site by path is not reported.
             foreach (Match m in Regex.Matches(body, @"<form\b[^>]*\baction\s*=\s*[""'](?:https?:)?//([^""'/\s]+)",
-                                              RegexOptions.IgnoreCase, ci))
+                                              RegexOptions.IgnoreCase, timeout))
             {
                 string host = m.Groups[1].Value;
                 if (!SameSite(page.Url.Host, host) && !externalForms.Contains(host, StringComparer.OrdinalIgnoreCase))
@@ -509,7 +509,7 @@ public sealed partial class Scanner : IDisposable
 
             // Libraries with a published end-of-life date.
             var vue = Regex.Match(body, @"<script\b[^>]*\bsrc\s*=\s*[""'][^""']*vue(?:@|/|-|\.)v?(2\.\d+\.\d+)",
-                                  RegexOptions.IgnoreCase, ci);
+                                  RegexOptions.IgnoreCase, timeout);
             if (vue.Success)
                 findings.Add(new(Severity.Low, "Page content", "Vue 2 is end of life",
                     "The page loads Vue " + vue.Groups[1].Value +
@@ -519,20 +519,20 @@ public sealed partial class Scanner : IDisposable
             // Matches "ckeditor4" directly, or "ckeditor" followed later in the same src by @4.,
             // /4. or -4. and a digit.
             if (Regex.IsMatch(body, @"<script\b[^>]*\bsrc\s*=\s*[""'][^""']*ckeditor(?:4|[^""']*?(?:@|/|-)4\.\d+)",
-                              RegexOptions.IgnoreCase, ci))
+                              RegexOptions.IgnoreCase, timeout))
                 findings.Add(new(Severity.Low, "Page content", "CKEditor 4 is end of life",
                     "CKEditor 4 stopped receiving free updates, including security fixes, on 30 June 2023.",
                     "Move to CKEditor 5, or ask the vendor about paid extended support."));
 
             // Only the old analytics.js and ga.js files match, not the newer gtag loader.
-            if (Regex.IsMatch(body, @"google-analytics\.com/(?:analytics|ga)\.js", RegexOptions.IgnoreCase, ci))
+            if (Regex.IsMatch(body, @"google-analytics\.com/(?:analytics|ga)\.js", RegexOptions.IgnoreCase, timeout))
                 findings.Add(new(Severity.Info, "Privacy", "Old Google Universal Analytics script is still loaded",
                     "Universal Analytics stopped processing data on 1 July 2024, so this script no longer records visits but still contacts Google.",
                     "Move to Google Analytics 4 or another service, and remove the old script."));
 
             // ".swf" anywhere in the page counts, including plain text, not only embed or object
             // tags.
-            if (Regex.IsMatch(body, @"application/x-shockwave-flash|\.swf\b", RegexOptions.IgnoreCase, ci))
+            if (Regex.IsMatch(body, @"application/x-shockwave-flash|\.swf\b", RegexOptions.IgnoreCase, timeout))
                 findings.Add(new(Severity.Low, "Page content", "Flash content is embedded",
                     "Adobe Flash reached end of life on 31 December 2020 and browsers no longer run it.",
                     "Remove the Flash content or replace it with HTML5."));
