@@ -79,7 +79,7 @@ Exit codes: 0 finished, 1 error or a page could not be read, 2 a score or severi
         SummaryRows.Clear();
         _skipCategories.Clear();
         _onlyCategories.Clear();
-        _ignoreFile.Clear();
+        _ignoreFileTitles.Clear();
         _noIgnore = false;
         _minGrade = _fixListFile = _headerFixesFile = _messageFile = _contact = null;
 
@@ -168,7 +168,7 @@ Exit codes: 0 finished, 1 error or a page could not be read, 2 a score or severi
                 case "--ignore-file":
                     try
                     {
-                        _ignoreFile.UnionWith(File.ReadAllLines(value).Select(l => l.Trim()).Where(l => l.Length > 0));
+                        _ignoreFileTitles.UnionWith(File.ReadAllLines(value).Select(l => l.Trim()).Where(l => l.Length > 0));
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     {
@@ -308,7 +308,7 @@ Exit codes: 0 finished, 1 error or a page could not be read, 2 a score or severi
             HashSet<string> ignored = new(_noIgnore
                 ? new List<string>()
                 : SettingsStore.Load().IgnoredFindings, StringComparer.OrdinalIgnoreCase);
-            ignored.UnionWith(_ignoreFile);
+            ignored.UnionWith(_ignoreFileTitles);
             if (ignored.Count > 0)
             {
                 // The filters run in the order ignore, skip, only. A finding removed by one is
@@ -363,7 +363,7 @@ Exit codes: 0 finished, 1 error or a page could not be read, 2 a score or severi
             }
 
             // With a baseline, only findings that are not in the earlier report count as new.
-            System.Collections.Generic.List<Finding> watched = result.Findings;
+            List<Finding> watched = result.Findings;
             if (baseline != null && result.PageChecked)
             {
                 // A lower Severity value is more severe, so <= Low keeps High, Medium and Low.
@@ -488,7 +488,7 @@ Exit codes: 0 finished, 1 error or a page could not be read, 2 a score or severi
     private static readonly HashSet<string> _onlyCategories = new(StringComparer.OrdinalIgnoreCase);
 
     // Finding titles to leave out of the report and the counts.
-    private static readonly HashSet<string> _ignoreFile = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly HashSet<string> _ignoreFileTitles = new(StringComparer.OrdinalIgnoreCase);
 
     // One row per website, written out by --summary.
     private static readonly List<string> SummaryRows = new();

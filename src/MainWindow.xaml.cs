@@ -45,34 +45,33 @@ public partial class MainWindow : Window
         InitializeComponent();
         VersionText.Text = "Website Security Scanner · v" + AppInfo.Version;
 
-        var settings = _settings;
-        FilesBox.IsChecked = settings.CheckFiles;
-        EmailBox.IsChecked = settings.CheckEmail;
-        InfoBox.IsChecked = settings.ShowInfo;
-        PassedBox.IsChecked = settings.ShowPassed;
-        GroupCheck.IsChecked = settings.GroupByCategory;
+        FilesBox.IsChecked = _settings.CheckFiles;
+        EmailBox.IsChecked = _settings.CheckEmail;
+        InfoBox.IsChecked = _settings.ShowInfo;
+        PassedBox.IsChecked = _settings.ShowPassed;
+        GroupCheck.IsChecked = _settings.GroupByCategory;
         // A saved size is used only if it fits between the minimum size and the current work area.
         // This keeps a size from another monitor layout from opening the window off-screen.
-        if (settings.WindowWidth >= MinWidth && settings.WindowHeight >= MinHeight &&
-            settings.WindowWidth <= SystemParameters.WorkArea.Width &&
-            settings.WindowHeight <= SystemParameters.WorkArea.Height)
+        if (_settings.WindowWidth >= MinWidth && _settings.WindowHeight >= MinHeight &&
+            _settings.WindowWidth <= SystemParameters.WorkArea.Width &&
+            _settings.WindowHeight <= SystemParameters.WorkArea.Height)
         {
-            Width = settings.WindowWidth;
-            Height = settings.WindowHeight;
+            Width = _settings.WindowWidth;
+            Height = _settings.WindowHeight;
         }
-        if (settings.Maximised)
+        if (_settings.Maximised)
         {
             WindowState = WindowState.Maximized;
         }
-        SetZoom(settings.Zoom);
+        SetZoom(_settings.Zoom);
 
         TaskbarItemInfo = new TaskbarItemInfo();
         RefreshRecent();
         RefreshIgnored();
         RefreshFavourites();
-        SoundBox.IsChecked = settings.PlaySound;
-        TopmostBox.IsChecked = settings.AlwaysOnTop;
-        Topmost = settings.AlwaysOnTop;
+        SoundBox.IsChecked = _settings.PlaySound;
+        TopmostBox.IsChecked = _settings.AlwaysOnTop;
+        Topmost = _settings.AlwaysOnTop;
         UrlBox.Focus();
     }
 
@@ -923,9 +922,8 @@ public partial class MainWindow : Window
                 ApplyIgnores(result);
                 // The previous entry is looked up before the new result is added to history. The
                 // other order would compare the scan with itself and always report no change.
-                var previous = ScanHistory.Previous(result.Target);
-                _previous = previous;
-                ShowResult(result, previous);
+                _previous = ScanHistory.Previous(result.Target);
+                ShowResult(result, _previous);
                 ScanHistory.Add(result);
                 RefreshRecent();
                 status = "Scan complete. Select a result for details.";
@@ -1078,9 +1076,9 @@ public partial class MainWindow : Window
             $"scanned in {Math.Max(1, (int)Math.Round(r.Duration.TotalSeconds))} s" +
             (r.IgnoredCount > 0 ? $" · {r.IgnoredCount} ignored" : "");
         ScanProgress.Value = 0;
-        var hostStubborn = r.Findings.Any(f => f.Severity <= Severity.Medium
+        var hostingProblem = r.Findings.Any(f => f.Severity <= Severity.Medium
             && f.Category is "Certificate" or "Transport");
-        HostingText.Text = hostStubborn
+        HostingText.Text = hostingProblem
             ? "Certificate and HTTPS problems can often be fixed by your host. If yours makes that hard, " +
               "compare Bluehost's hosting plans."
             : r.Count(Severity.High) + r.Count(Severity.Medium) > 0
