@@ -8,7 +8,7 @@ using System.Text.Json;
 namespace BrabeDor;
 
 /// <summary>
-/// ReadString gives null for a non-object, a missing property, or a non-string value.
+/// Compares a scan with a JSON report saved earlier.
 /// </summary>
 public static class ReportCompare
 {

@@ -41,10 +41,9 @@ public static class ScanHistory
     /// <summary>Every recorded scan, for the History panel's search.</summary>
     public static List<HistoryEntry> All() => Load();
 
-    /// <summary>A stable key for an issue: its category and its title. Descriptions embed details that
+    /// <summary>A stable key for an issue: its severity label and its title. Descriptions embed details that
     /// change from one scan to the next (a count, a version number, "x minutes" old), so keying on
-    /// them would treat every problem as newly raised - and the ones genuinely resolved as still there.
-    /// The title alone would merge two different problems that happen to share a category and a name.</summary>
+    /// them would treat every problem as newly raised - and the ones genuinely resolved as still there.</summary>
     public static string IssueKey(Finding f) => f.Label + "|" + f.Title;
 
     /// <summary>The title half of an <see cref="IssueKey"/>, for display.</summary>
@@ -99,7 +98,7 @@ public static class ScanHistory
             // the row.
             sb.Append($"\"{x.Host.Replace("\"", "\"\"")}\",{x.Completed:yyyy-MM-dd HH:mm},{x.Score},{x.Grade},{Count("HIGH")},{Count("MEDIUM")},{Count("LOW")}\r\n");
 
-            // Counts keys whose category half is exactly HIGH, MEDIUM or LOW; entries saved
+            // Counts keys whose severity half is exactly HIGH, MEDIUM or LOW; entries saved
             // without issues count 0.
             int Count(string label) => x.Issues?.Count(i => i.StartsWith(label + "|", StringComparison.Ordinal)) ?? 0;
         }
