@@ -266,7 +266,7 @@ public sealed partial class Scanner : IDisposable
         }
 
         // A noindex page skips description, canonical and Open Graph, so missing can reach at most
-        // 3 and the Pass text at 278 changes to match.
+        // 3 and the Pass text below changes to match.
         if (!noIndex)
         {
           // The two lookaheads let name and content appear in either order. The content must have
